@@ -164,8 +164,7 @@ internal sealed class InstallerForm : Form {
         string shortcutPath = Path.Combine(desktop, "WelvoRio 8.0.lnk");
         // The shell object is created late-bound from its ProgID, and dynamic dispatch reaches its
         // members without an interop assembly.
-        Type shellType = Type.GetTypeFromProgID("WScript.Shell");
-        dynamic shell = Activator.CreateInstance(shellType);
+        dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic link = shell.CreateShortcut(shortcutPath);
         link.TargetPath = Path.Combine(installDir, "WelvoRio-Launcher.exe");
         link.WorkingDirectory = installDir;
@@ -173,9 +172,10 @@ internal sealed class InstallerForm : Form {
         // The ",0" suffix selects the first icon resource in the executable.
         link.IconLocation = Path.Combine(installDir, "WelvoRio-Launcher.exe") + ",0";
         link.Save();
-        // Releasing both COM objects frees them now instead of waiting for finalization.
-        Marshal.FinalReleaseComObject(link);
-        Marshal.FinalReleaseComObject(shell);
+        // Releasing both COM objects frees them now instead of waiting for finalization; a stand-in
+        // that is not COM has nothing to release.
+        if (Marshal.IsComObject(link)) Marshal.FinalReleaseComObject(link);
+        if (Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell);
     }
 
     /// <summary>

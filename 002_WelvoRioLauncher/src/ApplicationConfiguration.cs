@@ -1,6 +1,6 @@
 /*
- * Applies process-wide Windows Forms defaults (visual styles, GDI text rendering, system-aware
- * DPI) before Main creates the form.
+ * Applies process-wide Windows Forms defaults (visual styles, GDI text rendering) before Main
+ * creates the form.
  */
 namespace WelvoRio.Launcher
 {
@@ -10,7 +10,6 @@ namespace WelvoRio.Launcher
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.SetHighDpiMode(HighDpiMode.SystemAware);
         }
     }
 }

@@ -6,6 +6,7 @@
  * its hash matches. A busy flag stops update runs from overlapping, and the play button depends
  * only on whether the client executable exists.
  */
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.Net.Http.Json;
@@ -49,8 +50,8 @@ internal sealed class LauncherFile
 
 internal sealed class LauncherForm : Form
 {
-    const string ManifestUrl = "https://gameportal.example/updates/manifest.json";
-    const string WebsiteUrl = "https://gameportal.example";
+    static readonly string ManifestUrl = ConfigurationManager.AppSettings["ManifestUrl"] ?? "https://gameportal.example/updates/manifest.json";
+    static readonly string WebsiteUrl = ConfigurationManager.AppSettings["WebsiteUrl"] ?? "https://gameportal.example";
     /// <summary>
     /// Set for the whole of an update run, so clicking repair during the startup check or clicking
     /// it twice does nothing.
