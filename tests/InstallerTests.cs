@@ -7,24 +7,22 @@ using Xunit;
 namespace WelvoRio.Tests;
 
 /// <summary>
-/// Runs the installer's window with HOME in a fresh folder, so the install folder and the desktop
-/// lie under it; other payloads come from the installer's own source compiled with them.
+/// Runs the installer's window with the XDG data and desktop folders in a fresh folder, so the
+/// install folder and the desktop lie under it; other payloads come from the installer's own source compiled with them.
 /// </summary>
 public sealed class InstallerTests : IDisposable
 {
     readonly string home = Path.Combine(Path.GetTempPath(), "welvorio-home-" + Guid.NewGuid());
-    readonly string? oldHome = Environment.GetEnvironmentVariable("HOME");
 
     public InstallerTests()
     {
-        Directory.CreateDirectory(Path.Combine(home, "Desktop"));
-        Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        // Mono keeps HOME from its first read, but reads these two on every call.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "share"));
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Directory.CreateDirectory(Path.Combine(home, "Desktop")).FullName);
     }
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("HOME", oldHome);
         foreach (var process in Process.GetProcesses().Where(p => CommandLine(p).Contains(home))) process.Kill();
     }
 
@@ -49,7 +47,7 @@ public sealed class InstallerTests : IDisposable
         var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "welvorio-installer-" + Guid.NewGuid())).FullName;
         var options = new CompilerParameters(new[] { "System.dll", "System.Core.dll", "System.Drawing.dll", "System.Windows.Forms.dll",
             "System.IO.Compression.dll", "System.IO.Compression.FileSystem.dll", "Microsoft.CSharp.dll", "Microsoft.VisualBasic.dll" },
-            Path.Combine(dir, "installer.dll"));
+            Path.Combine(dir, Path.GetFileName(dir) + ".dll"));
         if (payload != null)
         {
             File.WriteAllBytes(Path.Combine(dir, "WelvoRio.Payload"), payload);

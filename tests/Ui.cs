@@ -22,13 +22,15 @@ static class Ui
         using var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (_, _) =>
         {
-            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList())
+            var boxes = Application.OpenForms.Cast<Form>().Where(f => f != form).ToList();
+            foreach (var box in boxes)
             {
                 messages.Add(string.Join("\n", box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
                     .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(box))));
                 box.Close();
             }
-            if (done() || clock.Elapsed > TimeSpan.FromSeconds(30)) form.Close();
+            // The form is closed only once its boxes' own loops have ended.
+            if (boxes.Count == 0 && (done() || clock.Elapsed > TimeSpan.FromSeconds(30))) form.Close();
         };
         form.Shown += (_, _) => { timer.Start(); act?.Invoke(); };
         Application.Run(form);
