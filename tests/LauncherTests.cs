@@ -138,7 +138,6 @@ public sealed class LauncherTests : IDisposable
     {
         var form = new LauncherForm();
         var startClient = typeof(LauncherForm).GetMethod("StartClient", BindingFlags.Instance | BindingFlags.NonPublic)!;
-
         var tried = false;
 
         var messages = Ui.Run(form, () => tried, () => { startClient.Invoke(form, null); tried = true; });
