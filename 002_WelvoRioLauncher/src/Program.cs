@@ -180,7 +180,8 @@ internal sealed class LauncherForm : Form
 
     static Image LoadEmbeddedImage(string name)
     {
-        using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name)
+        // GDI+ reads the bitmap from its stream for as long as the bitmap lives, so it stays open.
+        var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name)
             ?? throw new InvalidOperationException("Recurso visual ausente: " + name);
         return new Bitmap(stream);
     }
